@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace EHTTP.Tests
@@ -22,6 +24,13 @@ namespace EHTTP.Tests
         protected static void Start()
         {
             Task.Run(() => EClass.Start()).Wait();
+        }
+
+        /// 错误回调可能在回答之后才到
+        protected bool ErrorArrives(string msg)
+        {
+            for (int i = 0; i < 50 && !Errors.Contains(msg); i++) Thread.Sleep(100);
+            return Errors.Contains(msg);
         }
 
         public void Dispose()
