@@ -54,6 +54,7 @@ namespace EHTTP.Tests
             Upload(out code, "d.txt", "123456789");
             Assert.Equal(413, code);
             Assert.False(File.Exists(Path.Combine(folder, "c.exe")) || File.Exists(Path.Combine(folder, "d.txt")));
+            Directory.Delete(folder, true);
         }
     }
 }
