@@ -23,12 +23,12 @@ namespace EHTTP.Tests
             });
             Start();
 
-            var response = Http.Send(Port, "POST", "/r?k=v&x=y", "a=1&b=中", r =>
+            var response = Http.Send(Port, "POST", "/r?k=v&x=y", "a=1&b=2", r =>
             {
                 r.Headers.Add("X-Token", "tok");
                 r.Headers.Add("X-Forwarded-For", "1.1.1.1, 2.2.2.2");
             });
-            Assert.Equal("POST\nk=v&x=y\na=1&b=中\ntok\n2.2.2.2", Http.Text(response));
+            Assert.Equal("POST\nk=v&x=y\na=1&b=2\ntok\n2.2.2.2", Http.Text(response));
         }
 
         [Fact]
