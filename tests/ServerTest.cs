@@ -29,8 +29,7 @@ namespace EHTTP.Tests
         /// 错误回调可能在回答之后才到
         protected bool ErrorArrives(string msg)
         {
-            for (int i = 0; i < 50 && !Errors.Contains(msg); i++) Thread.Sleep(100);
-            return Errors.Contains(msg);
+            return SpinWait.SpinUntil(() => Errors.Contains(msg), 5000);
         }
 
         public void Dispose()
