@@ -453,6 +453,12 @@ namespace  EHTTP
             {
                 // 连接已关闭或其他HTTP相关异常，忽略
             }
+            catch (Exception ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException || ex is UnauthorizedAccessException)
+            {
+                // 文件不存在或无法读取，返回500并通过回调处理
+                response.StatusCode = 500;
+                _errorCall(ex.Message);
+            }
             catch (IOException)
             {
                 // IO异常（如连接中断），忽略
@@ -567,8 +573,23 @@ namespace  EHTTP
                 }
             }
             catch (Exception ex) {
+                try { response.StatusCode = 500; } catch { } // 回答已开始发送时状态码无法再改
                 _errorCall(ex.Message);
                }
+            finally
+            {
+                // 在最后才进行清理工作
+                try
+                {
+                    if (response.OutputStream != null)
+                    {
+                        response.Close();
+                    }
+                }
+                catch { }
+
+                handle.Free();
+            }
         }
 
         static string GetBoundary(string contentType)
@@ -1045,12 +1066,12 @@ namespace  EHTTP
                         }
 
                         _listener = null;
-                        _errorCall("服务器已停止运行");
+                        _errorCall?.Invoke("服务器已停止运行");
                     }
                 }
                 catch (Exception ex)
                 {
-                    _errorCall("关闭服务器时出错: " + ex.Message);
+                    _errorCall?.Invoke("关闭服务器时出错: " + ex.Message);
                 }
                 finally
                 {

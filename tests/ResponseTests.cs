@@ -41,9 +41,12 @@ namespace EHTTP.Tests
             byte[] data = { 0x89, 0x50, 0x00, 0x0D, 0x0A };
             File.WriteAllBytes(path, data);
             EClass.RouteAdd("GET", "/f", ctx => EClass.SendData(ctx, 200, "image/png", path));
+            EClass.RouteAdd("GET", "/none", ctx => EClass.SendData(ctx, 200, "image/png", path + ".none"));
             Start();
 
             Assert.Equal(data, Http.Bytes(Http.Send(Port, "GET", "/f")));
+            Assert.Equal(500, (int)Http.Send(Port, "GET", "/none").StatusCode);
+            Assert.False(Errors.IsEmpty);
             File.Delete(path);
         }
 

@@ -49,6 +49,11 @@ namespace EHTTP.Tests
             Assert.Equal("not multipart", Http.Text(response));
 
             int code;
+            File.WriteAllText(folder, "");
+            Upload(out code, "e.txt", "abc");
+            Assert.Equal(500, code);
+            File.Delete(folder);
+
             Upload(out code, "c.exe", "MZ");
             Assert.Equal(415, code);
             Upload(out code, "d.txt", "123456789");
