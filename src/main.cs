@@ -57,7 +57,6 @@ namespace  EHTTP
         static RoutesCallBack _routesCall; //路由事件
 
 
-        // 在EClass类中添加资源跟踪和终止标志
         private static int _activeRequests = 0;
         private static readonly object _requestLock = new object();
         private static volatile bool _isDisposed = false;
@@ -268,7 +267,6 @@ namespace  EHTTP
             }
         }
 
-        // 请求处理方法的修改
         static void ProcessRequestAsync(HttpListenerContext context)
         {
             lock (_requestLock)
