@@ -124,8 +124,8 @@ namespace  EHTTP
                     Path= route,
                     Method= method,
                 };
-                RouteInfo call;
-                _route.TryRemove(key, out call);  
+                RouteInfo info;
+                _route.TryRemove(key, out info);  
 
             }
             catch (Exception ex) {
@@ -243,7 +243,7 @@ namespace  EHTTP
 
                         if (!_isDisposed)
                         {
-                            _ = Task.Run(() => ProcessRequestAsync(context))
+                            _ = Task.Run(() => ProcessRequest(context))
                                 .ConfigureAwait(false);
                         }
                     }
@@ -267,7 +267,7 @@ namespace  EHTTP
             }
         }
 
-        static void ProcessRequestAsync(HttpListenerContext context)
+        static void ProcessRequest(HttpListenerContext context)
         {
             lock (_requestLock)
             {
@@ -792,11 +792,11 @@ namespace  EHTTP
             length = 0;
             try
             {
-                string headerValue = request.HttpMethod;
-                if (!string.IsNullOrEmpty(headerValue))
+                string method = request.HttpMethod;
+                if (!string.IsNullOrEmpty(method))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(headerValue.ToString());
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(method.ToString());
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -827,7 +827,7 @@ namespace  EHTTP
             HttpListenerContext context = (HttpListenerContext)handle.Target;
             var request = context.Request;
             length = 0;
-            string postData = null;
+            string urlData = null;
 
             try
             {
@@ -835,16 +835,16 @@ namespace  EHTTP
 
                 foreach (string k in qs)
                 {
-                    if (!string.IsNullOrEmpty(postData))
+                    if (!string.IsNullOrEmpty(urlData))
                     {
-                        postData += "&";
+                        urlData += "&";
                     }
-                    postData = postData + k + "=" + qs[k];
+                    urlData = urlData + k + "=" + qs[k];
                 }
-                if (!string.IsNullOrEmpty(postData))
+                if (!string.IsNullOrEmpty(urlData))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(postData.ToString());
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(urlData.ToString());
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
