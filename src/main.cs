@@ -705,7 +705,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(clientIp))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(clientIp.ToString());
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(clientIp);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -741,7 +741,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(headerValue))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(headerValue.ToString());
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(headerValue);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -796,7 +796,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(method))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(method.ToString());
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(method);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -844,7 +844,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(urlData))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(urlData.ToString());
+                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(urlData);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -939,7 +939,7 @@ namespace  EHTTP
                     {
                         if (!string.IsNullOrEmpty(item.Value))
                         {
-                            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(item.Value.ToString());
+                            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(item.Value);
                             IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                             Marshal.Copy(buffer, 0, ptr, buffer.Length);
                             length = buffer.Length;
