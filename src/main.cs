@@ -147,7 +147,7 @@ namespace  EHTTP
         {
             try
             {
-                System.Text.StringBuilder json = new System.Text.StringBuilder();
+                StringBuilder json = new StringBuilder();
                 json.Append("{");
                 json.Append("\"data\": [");
 
@@ -341,7 +341,7 @@ namespace  EHTTP
                 if (context.Response.OutputStream != null && context.Response.OutputStream.CanWrite)
                 {
                     response.ContentType = contextType; // 设置返回数据类型
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(data);
+                    byte[] buffer = Encoding.UTF8.GetBytes(data);
                     response.ContentLength64 = buffer.Length;
                     response.StatusCode = code;
                     await response.OutputStream.WriteAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
@@ -380,7 +380,7 @@ namespace  EHTTP
         /// <param name="context">context.Request.HttpMethod  context.Request.Url.AbsolutePath</param>
         public static async void SendBytes(IntPtr contextPtr, int code, string contextType, IntPtr dataPtr, int dataLength)
         {
-            System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(contextPtr);
+            GCHandle handle = GCHandle.FromIntPtr(contextPtr);
             HttpListenerContext context = (HttpListenerContext)handle.Target;
             var response = context.Response;
 
@@ -390,7 +390,7 @@ namespace  EHTTP
                 {
                     response.ContentType = contextType; // 设置返回数据类型
                     byte[] buffer = new byte[dataLength];
-                    System.Runtime.InteropServices.Marshal.Copy(dataPtr, buffer, 0, dataLength);
+                    Marshal.Copy(dataPtr, buffer, 0, dataLength);
 
                     response.ContentLength64 = buffer.Length;
                     response.StatusCode = code;
@@ -432,7 +432,7 @@ namespace  EHTTP
         /// <param name="context">context.Request.HttpMethod  context.Request.Url.AbsolutePath</param>
         public static async void SendData(IntPtr contextPtr, Int32 code, string contextType, string path)
         {
-            System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(contextPtr);
+            GCHandle handle = GCHandle.FromIntPtr(contextPtr);
             HttpListenerContext context = (HttpListenerContext)handle.Target;
             var response = context.Response;
             try
@@ -488,7 +488,7 @@ namespace  EHTTP
         /// <param name="context">context.Request.HttpMethod  context.Request.Url.AbsolutePath</param>
         public static async void SendUpAsync(IntPtr contextPtr, string strPath, string fileType, long maxFileSize, string successMsg, string errorMsg)
         {
-            System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.FromIntPtr(contextPtr);
+            GCHandle handle = GCHandle.FromIntPtr(contextPtr);
             HttpListenerContext context = (HttpListenerContext)handle.Target;
             HttpListenerRequest request = context.Request;
             HttpListenerResponse response = context.Response;
@@ -497,7 +497,7 @@ namespace  EHTTP
                 // 处理请求
                 using (Stream body = request.InputStream)
                 {
-                    using (StreamReader reader = new StreamReader(body, System.Text.Encoding.UTF8))
+                    using (StreamReader reader = new StreamReader(body, Encoding.UTF8))
                     {
                         byte[] sendMsg = new byte[0];
                         // 解析multipart/form-data请求体，获取文件内容
@@ -505,7 +505,7 @@ namespace  EHTTP
                         if (boundary == null)
                         {
                             // 不是合法的multipart/form-data请求
-                            sendMsg = System.Text.Encoding.UTF8.GetBytes(errorMsg);
+                            sendMsg = Encoding.UTF8.GetBytes(errorMsg);
                             response.ContentLength64 = sendMsg.Length;
                             response.StatusCode = (int)HttpStatusCode.BadRequest;
                             using (Stream output = response.OutputStream)
@@ -527,7 +527,7 @@ namespace  EHTTP
                             if (part.FileContent.Length > maxFileSize)
                             {
                                 // 文件超出指定，返回错误响应
-                                sendMsg = System.Text.Encoding.UTF8.GetBytes(string.Format("上传文件体积超出设定值 {0}MB", maxFileSize));
+                                sendMsg = Encoding.UTF8.GetBytes(string.Format("上传文件体积超出设定值 {0}MB", maxFileSize));
                                 response.ContentLength64 = sendMsg.Length;
                                 response.StatusCode = 413;
                                 using (Stream output = response.OutputStream)
@@ -544,7 +544,7 @@ namespace  EHTTP
                                 if (!allowedExts.Contains(fileExt))
                                 {
                                     // 不支持的文件类型，返回错误响应
-                                    sendMsg = System.Text.Encoding.UTF8.GetBytes("不支持的文件类型: " + fileExt);
+                                    sendMsg = Encoding.UTF8.GetBytes("不支持的文件类型: " + fileExt);
                                     response.ContentLength64 = sendMsg.Length;
                                     response.StatusCode = 415;
                                     using (Stream output = response.OutputStream)
@@ -560,7 +560,7 @@ namespace  EHTTP
                             }
                         }
                         // 返回成功响应
-                        sendMsg = System.Text.Encoding.UTF8.GetBytes(successMsg);
+                        sendMsg = Encoding.UTF8.GetBytes(successMsg);
                         response.ContentLength64 = sendMsg.Length;
                         response.StatusCode = 200;
                         using (var output = response.OutputStream)
@@ -602,7 +602,7 @@ namespace  EHTTP
         // 从请求体中解析文件部分
         static List<MultipartPart> ParseMultipartFormData(Stream body, string boundary) {
             var parts = new List<MultipartPart>();
-            byte[] boundaryBytes = System.Text.Encoding.UTF8.GetBytes(boundary);
+            byte[] boundaryBytes = Encoding.UTF8.GetBytes(boundary);
 
             using (var memory = new MemoryStream()) {
                 body.CopyTo(memory);
@@ -630,7 +630,7 @@ namespace  EHTTP
             if (headerEndPos < 0 || headerEndPos >= endPos) {
                 return null;
             }
-            string headerText = System.Text.Encoding.UTF8.GetString(buffer, startPos, headerEndPos - startPos);
+            string headerText = Encoding.UTF8.GetString(buffer, startPos, headerEndPos - startPos);
 
             int contentStart = headerEndPos + 4;
             int contentLength = endPos - contentStart - 2;
@@ -705,7 +705,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(clientIp))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(clientIp);
+                    byte[] buffer = Encoding.UTF8.GetBytes(clientIp);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -741,7 +741,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(headerValue))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(headerValue);
+                    byte[] buffer = Encoding.UTF8.GetBytes(headerValue);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -796,7 +796,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(method))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(method);
+                    byte[] buffer = Encoding.UTF8.GetBytes(method);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -844,7 +844,7 @@ namespace  EHTTP
                 if (!string.IsNullOrEmpty(urlData))
                 {
 
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(urlData);
+                    byte[] buffer = Encoding.UTF8.GetBytes(urlData);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -885,14 +885,14 @@ namespace  EHTTP
                 }
 
                 // 读取请求体
-                using (var reader = new System.IO.StreamReader(request.InputStream, request.ContentEncoding))
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding))
                 {
                     postData = reader.ReadToEnd();
                 }
 
                 if (!string.IsNullOrEmpty(postData))
                 {
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(postData);
+                    byte[] buffer = Encoding.UTF8.GetBytes(postData);
                     IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                     Marshal.Copy(buffer, 0, ptr, buffer.Length);
                     length = buffer.Length;
@@ -935,11 +935,11 @@ namespace  EHTTP
 
                 foreach (Cookie item in request.Cookies)
                 {
-                    if (item.Name == System.Uri.EscapeDataString(name))
+                    if (item.Name == Uri.EscapeDataString(name))
                     {
                         if (!string.IsNullOrEmpty(item.Value))
                         {
-                            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(item.Value);
+                            byte[] buffer = Encoding.UTF8.GetBytes(item.Value);
                             IntPtr ptr = Marshal.AllocHGlobal(buffer.Length);
                             Marshal.Copy(buffer, 0, ptr, buffer.Length);
                             length = buffer.Length;
